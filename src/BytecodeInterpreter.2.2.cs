@@ -8,8 +8,8 @@ public partial class BytecodeInterpreter
     /// </summary>
     private sealed class CallStack : IIndexStore
     {
-        private Stack<int> indexStack;
-        private List<Entry> items;
+        private Stack<int> indexStack = new Stack<int>();
+        private List<Entry> items = new List<Entry>();
 
         /// <summary>
         /// Peek and Pop throw InvalidOperationException when the stack is empty.

@@ -4,6 +4,19 @@ public partial class BytecodeInterpreter
 {
     private sealed partial class LogicalOps : BytecodeInterpreter.NumberBase
     {
+        private BytecodeInterpreter.StackValue inner;
+        public LogicalOps(BytecodeInterpreter.StackValue inner)
+        {
+            this.inner = inner;
+        }
+        public override object GetValue()
+        {
+            return inner.GetValue();
+        }
+        public override void SetValue(object value)
+        {
+            inner.SetValue(value);
+        }
         public override short ToInt16()
         {
             return inner.ToInt16();
@@ -17,6 +30,10 @@ public partial class BytecodeInterpreter
     private sealed partial class ConversionOperators : BytecodeInterpreter.StackValue
     {
         private ushort uint16Value;
+        public ConversionOperators(ushort value)
+        {
+            uint16Value = value;
+        }
         public override void SetValue(object value)
         {
             // Convert.ToUInt16 throws OverflowException for values outside 0..65535, such as -1.
@@ -357,6 +374,19 @@ public partial class BytecodeInterpreter
     {
         private BytecodeInterpreter.StackValue inner;
         private nint nativeSize;
+        public AddressValue(BytecodeInterpreter.StackValue inner)
+        {
+            this.inner = inner;
+            nativeSize = IntPtr.Size;
+        }
+        public override object GetValue()
+        {
+            return inner.GetValue();
+        }
+        public override void SetValue(object value)
+        {
+            inner.SetValue(value);
+        }
         public override long ToInt64()
         {
             return inner.ToInt64();

@@ -4,6 +4,8 @@ public partial class BytecodeInterpreter
 {
     private sealed partial class Int64Value : NumberBase
     {
+        private long longValue;
+
         /// <summary>
         /// The tag starts unset here; only Add, Multiply, BitwiseNor and Clone set one.
         /// </summary>
@@ -56,11 +58,11 @@ public partial class BytecodeInterpreter
             ulong sum = left + right;
             Int64Value result = new Int64Value((long)sum);
             int tag = 0;
-            if (((left ^ sum) & (right ^ sum) & 0x80000000UL) != 0)
+            if (((left ^ sum) & (right ^ sum) & 0x8000000000000000UL) != 0)
             {
                 tag |= 64;
             }
-            if (((left ^ ((left ^ right) & (right ^ sum))) & 0x80000000UL) != 0)
+            if (((left ^ ((left ^ right) & (right ^ sum))) & 0x8000000000000000UL) != 0)
             {
                 tag |= 2;
             }
@@ -124,11 +126,11 @@ public partial class BytecodeInterpreter
             ulong product = left * right;
             Int64Value result = new Int64Value((long)product);
             int tag = 0;
-            if (((left ^ product) & (right ^ product) & 0x80000000UL) != 0)
+            if (((left ^ product) & (right ^ product) & 0x8000000000000000UL) != 0)
             {
                 tag |= 64;
             }
-            if (((left ^ ((left ^ right) & (right ^ product))) & 0x80000000UL) != 0)
+            if (((left ^ ((left ^ right) & (right ^ product))) & 0x8000000000000000UL) != 0)
             {
                 tag |= 2;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -9,6 +10,175 @@ public partial class BytecodeInterpreter
 	private ValueStack valueStack;
 
 	private ByteReader reader;
+
+	private Module module;
+
+	private Dictionary<int, MemberInfo> members = new Dictionary<int, MemberInfo>();
+
+	private CallStack callStack;
+
+	private CachedEntry[] handlers;
+
+	private object[] arguments;
+
+	private ArgumentConverter converter;
+
+	// Where the current leave goes on once its finally handlers have run.
+	private int leaveTarget;
+
+	public BytecodeInterpreter(byte[] code, Module module)
+	{
+		reader = new ByteReader(code);
+		valueStack = new ValueStack();
+		callStack = new CallStack();
+		this.module = module;
+		// Indexed by opcode.
+		handlers = new CachedEntry[]
+		{
+			PushNextLong,
+			ApplyBinary,
+			() => ApplyBinary(Int32Value.Add),
+			() => ApplyBinary(Int32Value.Multiply),
+			() => ApplyBinary(Int32Value.BitwiseOr),
+			() => ApplyBinary(Int32Value.BitwiseNor),
+			() => ApplyBinary(Int32Value.Modulo),
+			() => ApplyBinary(Int32Value.Divide),
+			() => ApplyBinary(Int32Value.ShiftLeft),
+			() => ApplyBinary(Int32Value.ShiftRight),
+			() => ApplyBinary(Int32Value.Subtract),
+			() => ApplyUnary(Int32Value.Truncate),
+			() => ApplyBinary(Int64Value.Add),
+			() => ApplyBinary(Int64Value.Remainder),
+			() => ApplyBinary(Int64Value.Divide),
+			() => ApplyBinary(Int64Value.ShiftLeft),
+			() => ApplyBinary(Int64Value.ShiftRight),
+			() => ApplyBinary(Int64Value.BitwiseNor),
+			() => ApplyBinary(Int64Value.Locate),
+			() => ApplyUnary(Int64Value.FromUnsigned),
+			() => ApplyBinary(ConversionOps.Add),
+			() => ApplyBinary(ConversionOps.Multiply),
+			() => ApplyBinary(ConversionOps.Divide),
+			() => ApplyBinary(ConversionOps.Compare),
+			() => ApplyUnary(ConversionOps.Negate),
+			() => ApplyUnary(ConversionOps.ConvertToUInt64),
+			() => ApplyUnary(ConversionOps.FromUInt64),
+			() => ApplyUnary(ConversionOperators.Normalize2),
+			() => valueStack.Push(new ConversionOperators(valueStack.Pop().ToUInt16())),
+			() => ApplyBinary(AddressValue.AddDispatch),
+			() => ApplyBinary(AddressValue.SubtractDispatch),
+			() => ApplyBinary(AddressValue.ShiftLeftDispatch),
+			// Marks the top as the unsigned right operand of the next op.
+			() => valueStack.Peek().SetTag(valueStack.Peek().GetTag() | 1),
+			() => valueStack.Push(new Int32Value(valueStack.Pop().GetTag())),
+			() => valueStack.SetIndex(reader.ReadInt32()),
+			() => valueStack.Push(valueStack.GetAt(reader.ReadInt32()).Clone()),
+			() => valueStack.SetAt(reader.ReadInt32(), valueStack.Pop()),
+			() => valueStack.Push(new ArrayElementSlot(arguments, reader.ReadInt32())),
+			() => new ArrayElementSlot(arguments, reader.ReadInt32()).SetValue(valueStack.Pop().GetValue()),
+			LoadElement,
+			StoreElement,
+			LoadField,
+			StoreField,
+			() => valueStack.Push(new ValueBox(valueStack.Pop())),
+			() => valueStack.Push(new BoolOperand(ResolveType(reader.ReadInt32()).IsInstanceOfType(valueStack.Pop().GetValue()))),
+			() => valueStack.Push(new AddressValue(new Int64Value(converter.Pin(valueStack.Pop().GetValue()).ToInt64()))),
+			() => callStack.Register(reader.ReadInt32(), reader.ReadInt32(), reader.ReadByte(), reader.ReadInt32(), reader.ReadInt32()),
+			Leave,
+			EndFinally
+		};
+	}
+
+	public object Run(params object[] args)
+	{
+		arguments = args;
+		// Pinned arguments are released when the run ends, however it ends.
+		using (converter = new ArgumentConverter())
+		{
+			while (reader.BaseStream.Position < reader.BaseStream.Length)
+			{
+				handlers[reader.ReadByte()]();
+			}
+		}
+		return valueStack.Pop().GetValue();
+	}
+
+	private void ApplyBinary(Func<StackValue, StackValue, StackValue> operation)
+	{
+		StackValue right = valueStack.Pop();
+		StackValue left = valueStack.Pop();
+		valueStack.Push(operation(left, right));
+	}
+
+	private void ApplyUnary(Func<StackValue, StackValue> operation)
+	{
+		valueStack.Push(operation(valueStack.Pop()));
+	}
+
+	private void LoadElement()
+	{
+		int index = valueStack.Pop().ToInt32();
+		Array array = (Array)valueStack.Pop().GetValue();
+		valueStack.Push(new ArrayElementSlot(array, index));
+	}
+
+	private void StoreElement()
+	{
+		object value = valueStack.Pop().GetValue();
+		int index = valueStack.Pop().ToInt32();
+		Array array = (Array)valueStack.Pop().GetValue();
+		new ArrayElementSlot(array, index).SetValue(value);
+	}
+
+	private void LoadField()
+	{
+		FieldInfo field = (FieldInfo)ResolveCachedMember(reader.ReadInt32());
+		valueStack.Push(new FieldAccess(field, valueStack.Pop()));
+	}
+
+	private void StoreField()
+	{
+		FieldInfo field = (FieldInfo)ResolveCachedMember(reader.ReadInt32());
+		object value = valueStack.Pop().GetValue();
+		new FieldAccess(field, valueStack.Pop()).SetValue(value);
+	}
+
+	private void Leave()
+	{
+		leaveTarget = reader.ReadInt32();
+		valueStack.Trim();
+		callStack.SetIndex(leaveTarget);
+		GoToNextHandler();
+	}
+
+	private void EndFinally()
+	{
+		callStack.Pop();
+		GoToNextHandler();
+	}
+
+	private void GoToNextHandler()
+	{
+		// The innermost region left is on top; once none is left, the leave reaches its target.
+		if (callStack.Depth() > 0)
+		{
+			reader.BaseStream.Position = callStack.Peek().GetItems()[0].GetFirst();
+		}
+		else
+		{
+			reader.BaseStream.Position = leaveTarget;
+		}
+	}
+
+	private MemberInfo ResolveCachedMember(int token)
+	{
+		MemberInfo member;
+		if (!members.TryGetValue(token, out member))
+		{
+			member = module.ResolveMember(token);
+			members[token] = member;
+		}
+		return member;
+	}
 
 	private Type ResolveType(int token)
 	{
@@ -36,7 +206,7 @@ public partial class BytecodeInterpreter
 
 	private sealed class ArgumentConverter : IDisposable
 	{
-		private List<GCHandle> handles;
+		private List<GCHandle> handles = new List<GCHandle>();
 
 		public void Dispose()
 		{
@@ -62,7 +232,7 @@ public partial class BytecodeInterpreter
 	{
 		private int targetSize;
 
-		private List<StackValue> items;
+		private List<StackValue> items = new List<StackValue>();
 
 		public StackValue SetAt(int index, StackValue value)
 		{
@@ -224,6 +394,12 @@ public partial class BytecodeInterpreter
 		{
 			return array.GetType().GetElementType();
 		}
+
+		public ArrayElementSlot(Array array, int index)
+		{
+			this.array = array;
+			this.index = index;
+		}
 	}
 
 	private sealed class ValueBox : NumberBase
@@ -350,6 +526,11 @@ public partial class BytecodeInterpreter
 			Thread.MemoryBarrier();
 			inner.SetFieldValue(field, value);
 		}
+
+		public ValueBox(StackValue inner)
+		{
+			this.inner = inner;
+		}
 	}
 
 	private sealed partial class FieldAccess : MemberAccessor
@@ -377,6 +558,12 @@ public partial class BytecodeInterpreter
 		{
 			owner.SetFieldValue(field, value);
 		}
+
+		public FieldAccess(FieldInfo field, StackValue owner)
+		{
+			this.field = field;
+			this.owner = owner;
+		}
 	}
 
 	private sealed class EdgeRecord
@@ -400,6 +587,13 @@ public partial class BytecodeInterpreter
 		public byte GetFlags()
 		{
 			return flags;
+		}
+
+		public EdgeRecord(int first, int second, byte flags)
+		{
+			this.first = first;
+			this.second = second;
+			this.flags = flags;
 		}
 	}
 
@@ -582,6 +776,231 @@ public partial class BytecodeInterpreter
 		public override uint ToUInt32()
 		{
 			return (uint)doubleValue;
+		}
+
+		public ConversionOps(double value)
+		{
+			doubleValue = value;
+		}
+	}
+
+	private abstract class StackValue
+	{
+		private int tag;
+
+		public int GetTag()
+		{
+			return tag;
+		}
+
+		public void SetTag(int value)
+		{
+			tag = value;
+		}
+
+		public abstract NumberBase AsWrapper();
+
+		public abstract object GetValue();
+
+		public abstract void SetValue(object value);
+
+		public virtual StackValue Clone()
+		{
+			return (StackValue)MemberwiseClone();
+		}
+
+		public virtual Type GetRuntimeType()
+		{
+			return GetValue().GetType();
+		}
+
+		public virtual bool IsNullValue()
+		{
+			return GetValue() == null;
+		}
+
+		public virtual object GetFieldValue(FieldInfo field)
+		{
+			return field.GetValue(GetValue());
+		}
+
+		public virtual void SetFieldValue(FieldInfo field, object value)
+		{
+			field.SetValue(GetValue(), value);
+		}
+
+		public virtual long ToInt64()
+		{
+			return Convert.ToInt64(GetValue());
+		}
+
+		public virtual double ToDouble()
+		{
+			return Convert.ToDouble(GetValue());
+		}
+
+		// The narrower conversions keep only the low bits of ToInt64, as the value types do.
+		public virtual bool ToBoolean()
+		{
+			return ToInt64() != 0;
+		}
+
+		public virtual char ToChar()
+		{
+			return (char)ToInt64();
+		}
+
+		public virtual sbyte ToSByte()
+		{
+			return (sbyte)ToInt64();
+		}
+
+		public virtual byte ToByte()
+		{
+			return (byte)ToInt64();
+		}
+
+		public virtual short ToInt16()
+		{
+			return (short)ToInt64();
+		}
+
+		public virtual ushort ToUInt16()
+		{
+			return (ushort)ToInt64();
+		}
+
+		public virtual int ToInt32()
+		{
+			return (int)ToInt64();
+		}
+
+		public virtual uint ToUInt32()
+		{
+			return (uint)ToInt64();
+		}
+
+		public virtual ulong ToUInt64()
+		{
+			return (ulong)ToInt64();
+		}
+
+		public virtual float ToSingle()
+		{
+			return (float)ToDouble();
+		}
+
+		public virtual nint ToNativeInt()
+		{
+			return (nint)ToInt64();
+		}
+
+		public virtual nint ToIntPtr()
+		{
+			return (nint)ToInt64();
+		}
+
+		public virtual nuint ToNativeUInt()
+		{
+			return (nuint)ToUInt64();
+		}
+	}
+
+	private abstract class NumberBase : StackValue
+	{
+		public override NumberBase AsWrapper()
+		{
+			return this;
+		}
+	}
+
+	/// <summary>
+	/// A location (an array element or a field). Pushing it loads its current value.
+	/// </summary>
+	private abstract class MemberAccessor : StackValue
+	{
+		public override NumberBase AsWrapper()
+		{
+			switch (Type.GetTypeCode(GetValue()?.GetType()))
+			{
+			case TypeCode.Boolean:
+			case TypeCode.Char:
+			case TypeCode.SByte:
+			case TypeCode.Byte:
+			case TypeCode.Int16:
+			case TypeCode.UInt16:
+			case TypeCode.Int32:
+			case TypeCode.UInt32:
+				return new Int32Value(ToInt32());
+			case TypeCode.Int64:
+			case TypeCode.UInt64:
+				return new Int64Value(ToInt64());
+			case TypeCode.Single:
+			case TypeCode.Double:
+				return new ConversionOps(ToDouble());
+			}
+			// Arrays, objects and null stay behind the location and are read through it.
+			return new LogicalOps(this);
+		}
+	}
+
+	private abstract class IIndexStore
+	{
+		public abstract int GetIndex();
+
+		public abstract void SetIndex(int index);
+	}
+
+	/// <summary>
+	/// A handler region of CallStack, from start to end, with its handlers in the order added.
+	/// </summary>
+	private sealed class Entry
+	{
+		private int end;
+
+		private int start;
+
+		private List<EdgeRecord> items = new List<EdgeRecord>();
+
+		public Entry(int end, int start)
+		{
+			this.end = end;
+			this.start = start;
+		}
+
+		public int GetEnd()
+		{
+			return end;
+		}
+
+		public int GetStart()
+		{
+			return start;
+		}
+
+		public int CompareTo(Entry other)
+		{
+			// By end, then start, so of the regions that share an end the innermost comes last
+			// and is popped first.
+			int order = end.CompareTo(other.end);
+			return order != 0 ? order : start.CompareTo(other.start);
+		}
+
+		public void AddItem(byte kind, int first, int second)
+		{
+			items.Add(new EdgeRecord(first, second, kind));
+		}
+
+		public List<EdgeRecord> GetItems()
+		{
+			return items;
+		}
+	}
+
+	private sealed class ByteReader : BinaryReader
+	{
+		public ByteReader(byte[] code) : base(new MemoryStream(code))
+		{
 		}
 	}
 }
