@@ -116,26 +116,20 @@ public partial class BytecodeInterpreter
             uint product = left * right;
             BytecodeInterpreter.Int32Value result = new BytecodeInterpreter.Int32Value((int)product);
             int flags = 0;
-            if (((left ^ product) & (right ^ product) & 0x80000000u) != 0u)
-            {
-                flags |= 64;
-            }
-            if (((left ^ ((left ^ right) & (right ^ product))) & 0x80000000u) != 0u)
-            {
-                flags |= 2;
-            }
-            // Bit 1 of y's tag marks an unsigned multiply.
+            // Bit 1 of y's tag marks an unsigned multiply, which sets carry 2 when the product needs
+            // more than 32 bits. A signed one sets overflow 64 when the product does not fit an int.
+            // For example, 65536 * 65536 sets 2 unsigned and 64 signed; signed -1 * -1 sets neither.
             if ((y.GetTag() & 1) != 0)
             {
-                if (product != 0u)
+                if (((ulong)left * right >> 32) != 0UL)
                 {
                     flags |= 2;
                 }
             }
             else
             {
-                long widened = (int)(left * right);
-                if ((ulong)widened >> 63 != product >> 31)
+                long widened = (long)(int)left * (int)right;
+                if (widened != (int)product)
                 {
                     flags |= 64;
                 }

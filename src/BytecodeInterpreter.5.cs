@@ -126,13 +126,10 @@ public partial class BytecodeInterpreter
             ulong product = left * right;
             Int64Value result = new Int64Value((long)product);
             int tag = 0;
-            if (((left ^ product) & (right ^ product) & 0x8000000000000000UL) != 0)
+            // A signed product sets tag 64 when it does not fit a long, for example 2^32 * 2^32.
+            if ((y.GetTag() & 1) == 0 && Math.BigMul((long)left, (long)right, out long low) != low >> 63)
             {
                 tag |= 64;
-            }
-            if (((left ^ ((left ^ right) & (right ^ product))) & 0x8000000000000000UL) != 0)
-            {
-                tag |= 2;
             }
             // An unsigned operand also gets the high 64 bits of the 128-bit product. A nonzero
             // high half sets tag 2. For example, 2^32 * 2^32 gives leftHigh = rightHigh = 1 and

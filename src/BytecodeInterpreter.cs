@@ -611,7 +611,7 @@ public partial class BytecodeInterpreter
 			double first = left.ToDouble();
 			double second = right.ToDouble();
 			int flags = 0;
-			// Equal sets 4 and less-than sets the other pattern. Greater-than and any comparison
+			// Equal sets 4 and less-than sets 32, as Locate does. Greater-than and any comparison
 			// with NaN leave the flags at 0.
 			if (first == second)
 			{
@@ -619,7 +619,7 @@ public partial class BytecodeInterpreter
 			}
 			else if (first < second)
 			{
-				flags |= 0x40787182;
+				flags |= 32;
 			}
 			return new Int32Value(flags);
 		}

@@ -106,7 +106,10 @@ public class InterpreterTests
 	[InlineData(Op.AddI32, 0x7FFFFFFFL, 1L, false, int.MinValue, 64)]
 	[InlineData(Op.AddI32, 0xFFFFFFFFL, 1L, false, 0, 2)]
 	[InlineData(Op.MulI32, 3L, 4L, false, 12, 0)]
-	[InlineData(Op.MulI32, 3L, 4L, true, 12, 2)]
+	[InlineData(Op.MulI32, 3L, 4L, true, 12, 0)]
+	[InlineData(Op.MulI32, 65536L, 65536L, false, 0, 64)]
+	[InlineData(Op.MulI32, 65536L, 65536L, true, 0, 2)]
+	[InlineData(Op.MulI32, -1L, -1L, false, 1, 0)]
 	[InlineData(Op.NandI32, 0xF0L, 0xFFL, false, -241, 32)]
 	[InlineData(Op.NandI32, -1L, -1L, false, 0, 4)]
 	[InlineData(Op.NorI32, -1L, 0L, false, 0, 4)]
@@ -135,7 +138,8 @@ public class InterpreterTests
 
 	[Theory]
 	[InlineData(Op.MulI8, 0x4000000000000000L, 2L, false, long.MinValue, 64)]
-	[InlineData(Op.MulI8, 0x100000000L, 0x100000000L, false, 0L, 0)]
+	[InlineData(Op.MulI8, 0x100000000L, 0x100000000L, false, 0L, 64)]
+	[InlineData(Op.MulI8, -1L, -1L, false, 1L, 0)]
 	[InlineData(Op.MulI8, 0x100000000L, 0x100000000L, true, 0L, 2)]
 	[InlineData(Op.AddI64, long.MaxValue, 1L, false, long.MinValue, 64)]
 	[InlineData(Op.AddI64, 0x7FFFFFFFL, 1L, false, 0x80000000L, 0)]
@@ -196,7 +200,7 @@ public class InterpreterTests
 		Assert.Equal(0.5, Run(Code(Op.Ldc, 1L, Op.Ldc, 2L, Op.DivF64)));
 		Assert.Equal(-6.0, Run(Code(Op.Ldc, 2L, Op.Ldc, 3L, Op.MulF64, Op.NegF64)));
 		Assert.Equal(4, Run(Code(Op.Ldc, 2L, Op.Ldc, 2L, Op.CmpF64)));
-		Assert.Equal(0x40787182, Run(Code(Op.Ldc, 1L, Op.Ldc, 2L, Op.CmpF64)));
+		Assert.Equal(32, Run(Code(Op.Ldc, 1L, Op.Ldc, 2L, Op.CmpF64)));
 		Assert.Equal(0, Run(Code(Op.Ldc, 2L, Op.Ldc, 1L, Op.CmpF64)));
 		// 0 / 0 is NaN, which compares as neither equal nor less.
 		Assert.Equal(0, Run(Code(Op.Ldc, 0L, Op.Ldc, 0L, Op.DivF64, Op.Ldc, 0L, Op.CmpF64)));
