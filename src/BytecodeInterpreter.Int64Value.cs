@@ -229,7 +229,7 @@ public partial class BytecodeInterpreter
         /// This compares without subtracting. The result is 4 when equal, 32 when x &lt; y, and 0
         /// when greater. Unsigned compares -1 vs 1 as greater; signed compares it as less.
         /// </summary>
-        public static StackValue Locate(StackValue x, StackValue y)
+        public static StackValue Compare(StackValue x, StackValue y)
         {
             int flags = 0;
             if ((y.GetTag() & 1) != 0)

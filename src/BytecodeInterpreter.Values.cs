@@ -69,7 +69,7 @@ public partial class BytecodeInterpreter
         {
             return new BytecodeInterpreter.ConversionOperators(uint16Value);
         }
-        public static BytecodeInterpreter.StackValue Normalize2(BytecodeInterpreter.StackValue value)
+        public static BytecodeInterpreter.StackValue Truncate(BytecodeInterpreter.StackValue value)
         {
             ulong raw = value.ToUInt64();
             int flags = 0;
@@ -159,7 +159,7 @@ public partial class BytecodeInterpreter
             result.SetTag(flags);
             return result;
         }
-        public static BytecodeInterpreter.StackValue BitwiseOr(BytecodeInterpreter.StackValue x, BytecodeInterpreter.StackValue y)
+        public static BytecodeInterpreter.StackValue BitwiseNand(BytecodeInterpreter.StackValue x, BytecodeInterpreter.StackValue y)
         {
             // This computes the complement of x AND y. For example, 0xF0 and 0xFF give 0xFFFFFF0F.
             uint value = ~x.ToUInt32() | ~y.ToUInt32();
@@ -303,7 +303,7 @@ public partial class BytecodeInterpreter
         {
             return int32Value;
         }
-        public static BytecodeInterpreter.StackValue Subtract(BytecodeInterpreter.StackValue x, BytecodeInterpreter.StackValue y)
+        public static BytecodeInterpreter.StackValue Compare(BytecodeInterpreter.StackValue x, BytecodeInterpreter.StackValue y)
         {
             int flags = 0;
             // Bit 1 of y's tag selects the unsigned comparison. Unsigned, 0xFFFFFFFF is above 1;
@@ -385,15 +385,15 @@ public partial class BytecodeInterpreter
         {
             return inner.ToInt64();
         }
-        public static BytecodeInterpreter.StackValue SubtractDispatch(BytecodeInterpreter.StackValue x, BytecodeInterpreter.StackValue y)
+        public static BytecodeInterpreter.StackValue CompareDispatch(BytecodeInterpreter.StackValue x, BytecodeInterpreter.StackValue y)
         {
             // IntPtr.Size is 4 only in a 32-bit process. Any other size takes the 64-bit path on
             // Int64Value.
             if (IntPtr.Size != 4)
             {
-                return BytecodeInterpreter.Int64Value.Locate(x, y);
+                return BytecodeInterpreter.Int64Value.Compare(x, y);
             }
-            return BytecodeInterpreter.Int32Value.Subtract(x, y);
+            return BytecodeInterpreter.Int32Value.Compare(x, y);
         }
         public static BytecodeInterpreter.StackValue ShiftLeftDispatch(BytecodeInterpreter.StackValue x, BytecodeInterpreter.StackValue y)
         {

@@ -36,16 +36,16 @@ public partial class BytecodeInterpreter
 		handlers = new CachedEntry[]
 		{
 			PushNextLong,
-			ApplyBinary,
+			MultiplyInt64,
 			() => ApplyBinary(Int32Value.Add),
 			() => ApplyBinary(Int32Value.Multiply),
-			() => ApplyBinary(Int32Value.BitwiseOr),
+			() => ApplyBinary(Int32Value.BitwiseNand),
 			() => ApplyBinary(Int32Value.BitwiseNor),
 			() => ApplyBinary(Int32Value.Modulo),
 			() => ApplyBinary(Int32Value.Divide),
 			() => ApplyBinary(Int32Value.ShiftLeft),
 			() => ApplyBinary(Int32Value.ShiftRight),
-			() => ApplyBinary(Int32Value.Subtract),
+			() => ApplyBinary(Int32Value.Compare),
 			() => ApplyUnary(Int32Value.Truncate),
 			() => ApplyBinary(Int64Value.Add),
 			() => ApplyBinary(Int64Value.Remainder),
@@ -53,7 +53,7 @@ public partial class BytecodeInterpreter
 			() => ApplyBinary(Int64Value.ShiftLeft),
 			() => ApplyBinary(Int64Value.ShiftRight),
 			() => ApplyBinary(Int64Value.BitwiseNor),
-			() => ApplyBinary(Int64Value.Locate),
+			() => ApplyBinary(Int64Value.Compare),
 			() => ApplyUnary(Int64Value.FromUnsigned),
 			() => ApplyBinary(ConversionOps.Add),
 			() => ApplyBinary(ConversionOps.Multiply),
@@ -62,10 +62,10 @@ public partial class BytecodeInterpreter
 			() => ApplyUnary(ConversionOps.Negate),
 			() => ApplyUnary(ConversionOps.ConvertToUInt64),
 			() => ApplyUnary(ConversionOps.FromUInt64),
-			() => ApplyUnary(ConversionOperators.Normalize2),
+			() => ApplyUnary(ConversionOperators.Truncate),
 			() => valueStack.Push(new ConversionOperators(valueStack.Pop().ToUInt16())),
 			() => ApplyBinary(AddressValue.AddDispatch),
-			() => ApplyBinary(AddressValue.SubtractDispatch),
+			() => ApplyBinary(AddressValue.CompareDispatch),
 			() => ApplyBinary(AddressValue.ShiftLeftDispatch),
 			// Marks the top as the unsigned right operand of the next op.
 			() => valueStack.Peek().SetTag(valueStack.Peek().GetTag() | 1),
@@ -192,7 +192,7 @@ public partial class BytecodeInterpreter
 		throw new InvalidOperationException();
 	}
 
-	private void ApplyBinary()
+	private void MultiplyInt64()
 	{
 		StackValue right = valueStack.Pop();
 		StackValue left = valueStack.Pop();
@@ -611,8 +611,8 @@ public partial class BytecodeInterpreter
 			double first = left.ToDouble();
 			double second = right.ToDouble();
 			int flags = 0;
-			// Equal sets 4 and less-than sets 32, as Locate does. Greater-than and any comparison
-			// with NaN leave the flags at 0.
+			// Equal sets 4 and less-than sets 32, as Int64Value.Compare does. Greater-than and any
+			// comparison with NaN leave the flags at 0.
 			if (first == second)
 			{
 				flags |= 4;
