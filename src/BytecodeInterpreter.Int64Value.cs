@@ -22,9 +22,9 @@ public partial class BytecodeInterpreter
         {
             if ((y.GetTag() & 1) != 0)
             {
-                return new Int64Value(((long)(x.ToUInt64() % y.ToUInt64())));
+                return new Int64Value((long)(x.ToUInt64() % y.ToUInt64()));
             }
-            return new Int64Value((x.ToInt64() % y.ToInt64()));
+            return new Int64Value(x.ToInt64() % y.ToInt64());
         }
 
         /// <summary>
@@ -36,14 +36,14 @@ public partial class BytecodeInterpreter
             // 0x7FFFFFFFFFFFFFFC instead of -4.
             if ((y.GetTag() & 1) != 0)
             {
-                return new Int64Value(((long)(x.ToUInt64() >> (y.ToInt32() & 63))));
+                return new Int64Value((long)(x.ToUInt64() >> (y.ToInt32() & 63)));
             }
-            return new Int64Value((x.ToInt64() >> (y.ToInt32() & 63)));
+            return new Int64Value(x.ToInt64() >> (y.ToInt32() & 63));
         }
 
         public override uint ToUInt32()
         {
-            return ((uint)this.longValue);
+            return (uint)this.longValue;
         }
 
         public override object GetValue()
@@ -72,7 +72,7 @@ public partial class BytecodeInterpreter
 
         public override char ToChar()
         {
-            return ((char)this.longValue);
+            return (char)this.longValue;
         }
 
         public override double ToDouble()
@@ -88,9 +88,9 @@ public partial class BytecodeInterpreter
         {
             if ((y.GetTag() & 1) != 0)
             {
-                return new Int64Value(((long)(x.ToUInt64() / y.ToUInt64())));
+                return new Int64Value((long)(x.ToUInt64() / y.ToUInt64()));
             }
-            return new Int64Value((x.ToInt64() / y.ToInt64()));
+            return new Int64Value(x.ToInt64() / y.ToInt64());
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ public partial class BytecodeInterpreter
             {
                 return new UIntPtr((ulong)this.longValue);
             }
-            return new UIntPtr((ulong)((uint)this.longValue));
+            return new UIntPtr((uint)this.longValue);
         }
 
         public override float ToSingle()
@@ -116,7 +116,7 @@ public partial class BytecodeInterpreter
         /// </summary>
         public static StackValue FromUnsigned(StackValue x)
         {
-            return new Int64Value(((long)x.ToUInt64()));
+            return new Int64Value((long)x.ToUInt64());
         }
 
         public static StackValue Multiply(StackValue x, StackValue y)
@@ -164,12 +164,12 @@ public partial class BytecodeInterpreter
 
         public override sbyte ToSByte()
         {
-            return ((sbyte)this.longValue);
+            return (sbyte)this.longValue;
         }
 
         public override void SetValue(object x)
         {
-            this.longValue = System.Convert.ToInt64(x);
+            this.longValue = Convert.ToInt64(x);
         }
 
         public override long ToInt64()
@@ -179,7 +179,7 @@ public partial class BytecodeInterpreter
 
         public override int ToInt32()
         {
-            return ((int)this.longValue);
+            return (int)this.longValue;
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ public partial class BytecodeInterpreter
         public static StackValue BitwiseNor(StackValue x, StackValue y)
         {
             ulong value = ~x.ToUInt64() & ~y.ToUInt64();
-            Int64Value z = new Int64Value(((long)value));
+            Int64Value z = new Int64Value((long)value);
             int tag = 0;
             if (value == 0)
             {
@@ -214,7 +214,7 @@ public partial class BytecodeInterpreter
 
         public override short ToInt16()
         {
-            return ((short)this.longValue);
+            return (short)this.longValue;
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ public partial class BytecodeInterpreter
         /// </summary>
         public override bool ToBoolean()
         {
-            return (((ulong)this.longValue) > ((ulong)0L));
+            return this.longValue != 0;
         }
 
         /// <summary>
@@ -263,7 +263,7 @@ public partial class BytecodeInterpreter
 
         public override ushort ToUInt16()
         {
-            return ((ushort)this.longValue);
+            return (ushort)this.longValue;
         }
 
         /// <summary>
@@ -281,7 +281,7 @@ public partial class BytecodeInterpreter
 
         public override byte ToByte()
         {
-            return ((byte)this.longValue);
+            return (byte)this.longValue;
         }
     }
 }

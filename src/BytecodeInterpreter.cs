@@ -279,7 +279,7 @@ public partial class BytecodeInterpreter
 		{
 			// Values are stored as their wrapper, so a BoolOperand lands on the stack as an
 			// Int32Value of 0 or 1.
-			items.Add((StackValue)value.AsWrapper());
+			items.Add(value.AsWrapper());
 		}
 
 		public StackValue Peek()
@@ -645,7 +645,7 @@ public partial class BytecodeInterpreter
 				// A double at or above 2^63 doesn't fit the long cast, so it is rebuilt from the
 				// part above 2^63. For example, 1e19 becomes 776627963145224192 +
 				// 9223372036854775808.
-				if ((double)result >= 9.223372036854776E18)
+				if (result >= 9.223372036854776E18)
 				{
 					result = (ulong)(long)(number - 9.223372036854776E18) + 9223372036854775808UL;
 				}
@@ -666,7 +666,7 @@ public partial class BytecodeInterpreter
 
 		public override char ToChar()
 		{
-			return (char)(ushort)doubleValue;
+			return (char)doubleValue;
 		}
 
 		public override IntPtr ToIntPtr()
