@@ -77,12 +77,12 @@ public partial class BytecodeInterpreter
             // limit 32767 applies. Anything above the limit sets bit 64.
             if ((value.GetTag() & 1) != 0)
             {
-                if (raw > 65535ul)
+                if (raw > ushort.MaxValue)
                 {
                     flags |= 64;
                 }
             }
-            else if (raw > 32767ul)
+            else if (raw > (ulong)short.MaxValue)
             {
                 flags |= 64;
             }
